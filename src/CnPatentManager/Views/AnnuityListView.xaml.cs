@@ -263,11 +263,3 @@ public partial class AnnuityListView : UserControl
     }
 }
 
-/// <summary>
-/// 费减下拉选项，用于 ComboBox 的数据源。
-/// </summary>
-public sealed class FeeReductionOption
-{
-    public decimal Value { get; init; }
-    public string Label { get; init; } = string.Empty;
-}

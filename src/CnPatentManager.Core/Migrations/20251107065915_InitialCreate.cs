@@ -2,6 +2,7 @@ using System;
 using CnPatentManager.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
 
 #nullable disable
 
@@ -564,6 +565,41 @@ namespace CnPatentManager.Migrations
                         WHERE 申请号 = curr.申请号
                     )
             ");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.Sql("DROP VIEW IF EXISTS vwUnpaidAnnuity;");
+            migrationBuilder.Sql("DROP VIEW IF EXISTS vwAllAnnuityDue;");
+            migrationBuilder.Sql("DROP VIEW IF EXISTS vwPaidAnnuityYears;");
+
+            migrationBuilder.DropTable(
+                name: "tblCnPatentAnnuityPrice");
+
+            migrationBuilder.DropTable(
+                name: "tblCnPatentApplicant");
+
+            migrationBuilder.DropTable(
+                name: "tblCustomer");
+
+            migrationBuilder.DropTable(
+                name: "tblPaymentOrderDetail");
+
+            migrationBuilder.DropTable(
+                name: "tblReceiptDetails");
+
+            migrationBuilder.DropTable(
+                name: "tblValidAnnuityYear");
+
+            migrationBuilder.DropTable(
+                name: "tblPaymentOrder");
+
+            migrationBuilder.DropTable(
+                name: "tblAnnuityReceipt");
+
+            migrationBuilder.DropTable(
+                name: "tblCnPatentBibliography");
         }
     }
 }
