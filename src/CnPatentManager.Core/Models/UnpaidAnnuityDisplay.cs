@@ -1,11 +1,7 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Win32;
 using CnPatentManager.Models;
 using CnPatentManager.Utilities;
-using Syncfusion.UI.Xaml.Grid;
 
 namespace CnPatentManager.Views;
 

@@ -7,6 +7,17 @@ namespace CnPatentManager.Services;
 /// <summary>
 /// 年费服务实现
 /// </summary>
+/// <summary>
+/// 年费服务接口
+/// </summary>
+public interface IAnnuityService
+{
+    Task<List<VwUnpaidAnnuity>> GetUnpaidAnnuityAsync();
+    Task<List<AnnuityYearPlan>> GetAllAnnuityYearPlansAsync();
+    Task<List<AnnuityYearPlan>> GetAnnuityYearPlansByPatentAsync(string applicationNumber);
+    Task<bool> AddAnnuityYearPlansAsync(IEnumerable<AnnuityYearPlan> plans);
+}
+
 public class AnnuityService : IAnnuityService
 {
     private readonly PatentDbContext _context;

@@ -7,6 +7,17 @@ namespace CnPatentManager.Services;
 /// <summary>
 /// 申请人服务实现
 /// </summary>
+/// <summary>
+/// 申请人服务接口
+/// </summary>
+public interface IApplicantService
+{
+    Task<List<CnPatentApplicant>> GetAllApplicantsAsync();
+    Task<ApplicantOperationResult> SetPayerAsync(int applicantId, bool isPayer);
+    Task<bool> DeleteApplicantAsync(int id);
+    Task<bool> DeleteApplicantMaintainOrderAsync(int applicantId);
+}
+
 public class ApplicantService : IApplicantService
 {
     private readonly PatentDbContext _context;

@@ -351,7 +351,7 @@ public static class NavigationTreeBuilder
         };
 
         var statusGroups = await db.通知书费用.AsNoTracking()
-            .Select(f => f.处理状态 ?? string.Empty)
+            .Select(f => f.缴费状态 ?? string.Empty)
             .GroupBy(s => s)
             .Select(g => new { 状态 = g.Key, 数量 = g.Count() })
             .ToListAsync();

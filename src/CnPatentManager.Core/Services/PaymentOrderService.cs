@@ -7,6 +7,14 @@ namespace CnPatentManager.Services;
 /// <summary>
 /// 缴费订单服务实现
 /// </summary>
+/// <summary>
+/// 缴费订单服务接口
+/// </summary>
+public interface IPaymentOrderService
+{
+    Task<List<PaymentOrder>> GetAllPaymentOrdersAsync();
+}
+
 public class PaymentOrderService : IPaymentOrderService
 {
     private readonly PatentDbContext _context;

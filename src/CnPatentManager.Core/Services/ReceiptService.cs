@@ -7,6 +7,14 @@ namespace CnPatentManager.Services;
 /// <summary>
 /// 收据服务实现
 /// </summary>
+/// <summary>
+/// 收据服务接口
+/// </summary>
+public interface IReceiptService
+{
+    Task<List<AnnuityReceipt>> GetAllReceiptsAsync();
+}
+
 public class ReceiptService : IReceiptService
 {
     private readonly PatentDbContext _context;
