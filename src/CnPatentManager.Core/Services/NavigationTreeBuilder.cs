@@ -311,7 +311,7 @@ public static class NavigationTreeBuilder
         return node;
     }
 
-    // 官方通知文件夹 → 统计（按处理状态统计） → 按通知书费用的处理状态分组的过滤节点。
+    // 官方通知文件夹（通知书列表）→ 统计（按处理状态统计）→ 按通知书费用的处理状态（vwOfficeNoticeFeeStatus.缴费状态）分组的费用过滤节点。
     // 按 处理状态 自定义排序，未列出的状态排在最后。
     private static readonly string[] FeeStatusOrder = new[]
     {
@@ -334,23 +334,25 @@ public static class NavigationTreeBuilder
         {
             Title = "官方通知",
             Glyph = "\uE715",   // Mail -> 官方通知
-            Tag = "OfficialNotices",
+            Tag = "NoticeImport",
+            数量 = noticeCount,
             Children = new ObservableCollection<NavNode>
             {
                 new NavNode
                 {
                     Title = "统计",
                     Glyph = "\uE9D2",   // BarChart
-                    Tag = "NoticeStatistics",
+                    Tag = "NoticeFees",
+                    数量 = feeCount,
                     Children = new ObservableCollection<NavNode>
                     {
-                        new NavNode { Title = "按处理状态统计", Tag = "NoticeProcessFeeStatus" },
+                        new NavNode { Title = "按处理状态统计", Tag = "NoticeFees", Filter = new FeeFilter { 标题后缀 = " · 按处理状态统计" } },
                     },
                 },
             },
         };
 
-        var statusGroups = await db.通知书费用.AsNoTracking()
+        var statusGroups = await db.通知书费用缴费状态视图.AsNoTracking()
             .Select(f => f.缴费状态 ?? string.Empty)
             .GroupBy(s => s)
             .Select(g => new { 状态 = g.Key, 数量 = g.Count() })
@@ -363,8 +365,8 @@ public static class NavigationTreeBuilder
             node.Children.Add(new NavNode
             {
                 Title = g.状态,
-                Tag = "OfficialNotices",
-                Filter = new NoticeFilter { 处理状态 = g.状态, 标题后缀 = $" · {g.状态}" },
+                Tag = "NoticeFees",
+                Filter = new FeeFilter { 缴费状态 = g.状态, 标题后缀 = $" · {g.状态}" },
                 数量 = g.数量,
             });
         }
