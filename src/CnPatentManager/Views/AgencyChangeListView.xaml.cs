@@ -139,14 +139,25 @@ namespace CnPatentManager.Views
                     db.代理机构变更.Remove(entity);
                     await db.SaveChangesAsync();
 
-                    // 重排变更次序，保证 0 连续递增
+                    // 重排变更次序，保证 0 连续递增；
+                    // 变更次序是代理师明细的关联键，不能原地修改：需移位的行删去后按新次序重新添加
                     var remaining = await db.代理机构变更
+                        .Include(c => c.代理师明细列表)
                         .Where(c => c.申请号 == appNumber)
                         .OrderBy(c => c.变更次序)
                         .ToListAsync();
-                    for (int i = 0; i < remaining.Count; i++)
+                    var moved = remaining.Where((c, i) => c.变更次序 != i).ToList();
+                    db.代理机构变更.RemoveRange(moved);
+                    await db.SaveChangesAsync();
+                    foreach (var c in moved)
                     {
-                        remaining[i].变更次序 = i;
+                        int i = remaining.IndexOf(c);
+                        db.代理机构变更.Add(new CnPatentAgencyChange
+                        {
+                            申请号 = c.申请号, 变更次序 = i, 变更日期 = c.变更日期, 代理机构 = c.代理机构,
+                            代理师明细列表 = c.代理师明细列表.Select(a => new CnPatentAgencyChangeAgent
+                                { 申请号 = a.申请号, 变更次序 = i, 代理师序号 = a.代理师序号, 代理师 = a.代理师 }).ToList()
+                        });
                     }
                     await db.SaveChangesAsync();
 

@@ -45,15 +45,15 @@ public partial class PatentImportGuideWindow : Window
                 ws.Cell(2, 7).Value = "示例专利名称一";
                 ws.Cell(2, 8).Value = "示例申请人A；示例申请人B";
                 ws.Cell(2, 9).Value = "示例发明人甲、示例发明人乙";
-                ws.Cell(2, 15).Value = "专利权维持";
-                ws.Cell(2, 16).Value = "是";
+                ws.Cell(2, 16).Value = "专利权维持";
+                ws.Cell(2, 17).Value = "是";
 
                 ws.Cell(3, 1).Value = "2023101234568";
                 ws.Cell(3, 2).Value = "2023-03-20";
                 ws.Cell(3, 7).Value = "示例专利名称二";
                 ws.Cell(3, 8).Value = "示例申请人A";
                 ws.Cell(3, 9).Value = "示例发明人甲";
-                ws.Cell(3, 15).Value = "受理审查";
+                ws.Cell(3, 16).Value = "受理审查";
 
                 var headerRange = ws.Range(1, 1, 1, headers.Length);
                 headerRange.Style.Font.Bold = true;

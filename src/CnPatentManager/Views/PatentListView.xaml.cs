@@ -529,14 +529,15 @@ namespace CnPatentManager.Views
         /// </summary>
         private void SortSetting_Click(object sender, RoutedEventArgs e)
         {
-            var window = new GridSortSettingWindow(PatentDataGrid, "Patents")
+            string sortFeature = _filter?.授权年份.HasValue == true ? "PatentsGrantYear" : "Patents";
+            var window = new GridSortSettingWindow(PatentDataGrid, sortFeature)
             {
                 Owner = Window.GetWindow(this)
             };
 
             if (window.ShowDialog() == true && window.SortSpecs != null)
             {
-                Utilities.GridSortHelper.ApplySpecs(PatentDataGrid, "Patents", window.SortSpecs);
+                Utilities.GridSortHelper.ApplySpecs(PatentDataGrid, sortFeature, window.SortSpecs);
             }
         }
     }
