@@ -210,6 +210,23 @@ namespace CnPatentManager.Views
         }
 
         /// <summary>
+        /// 保存前校验：名称必填；信用代码 18 位、邮编 6 位（与库表约束一致）；有内容的联系人须填姓名
+        /// </summary>
+        private List<string> ValidateInput()
+        {
+            var errors = new List<string>();
+            if (string.IsNullOrWhiteSpace(CustomerNameTextBox.Text))
+                errors.Add("请填写权利人名称");
+            if (GetNullIfEmpty(CreditCodeTextBox.Text) is { Length: not 18 })
+                errors.Add("统一社会信用代码应为 18 位");
+            if (GetNullIfEmpty(PostalCodeTextBox.Text) is { Length: not 6 })
+                errors.Add("邮编应为 6 位");
+            if (_contacts.Any(c => !c.IsEmpty && string.IsNullOrWhiteSpace(c.姓名)))
+                errors.Add("联系人姓名不能为空");
+            return errors;
+        }
+
+        /// <summary>
         /// 空白字符串转 null（数据库按“空即 NULL”存储，避免残留空串）
         /// </summary>
         private static string? GetNullIfEmpty(string? value)

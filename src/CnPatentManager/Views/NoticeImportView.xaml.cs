@@ -80,9 +80,9 @@ namespace CnPatentManager.Views
                 // 如果有提取失败的文件，通过状态栏提示
                 if (extractResult.Failures.Count > 0)
                 {
-                    var failedNames = string.Join("、", extractResult.Failures.Take(5).Select(f => System.IO.Path.GetFileName(f.文件名)));
+                    var failedNames = string.Join("、", extractResult.Failures.Take(5).Select(f => System.IO.Path.GetFileName(f.FilePath)));
                     var more = extractResult.Failures.Count > 5 ? $" 等 {extractResult.Failures.Count} 个" : "";
-                    var reason = extractResult.Failures.FirstOrDefault().原因 ?? "无法提取文字";
+                    var reason = extractResult.Failures.FirstOrDefault().Reason ?? "无法提取文字";
                     StatusText.Text = $"{extractResult.Failures.Count} 个文件未能提取（{reason}）：{failedNames}{more}";
                 }
 

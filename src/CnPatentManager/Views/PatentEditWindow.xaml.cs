@@ -109,8 +109,8 @@ namespace CnPatentManager.Views
                 var agency = await AgencyDataService.GetCurrentAsync(_db, _applicationNumber);
                 if (agency.HasValue)
                 {
-                    AgencyTextBox.Text = agency.Value.Agency ?? string.Empty;
-                    AgentsTextBox.Text = string.Join("、", agency.Value.Agents);
+                    AgencyTextBox.Text = agency.Value.代理机构 ?? string.Empty;
+                    AgentsTextBox.Text = string.Join("、", agency.Value.代理师);
                 }
 
                 PlanDataGrid.ItemsSource = _patent.年度计划列表.OrderBy(p => p.年度).ToList();
