@@ -53,13 +53,3 @@ public class StatsFilter
     /// <summary>标题后缀</summary>
     public string? 标题后缀 { get; set; }
 }
-
-/// <summary>通知书树节点过滤条件</summary>
-public class NoticeFilter
-{
-    /// <summary>通知书费用处理状态</summary>
-    public string? 处理状态 { get; set; }
-
-    /// <summary>标题后缀</summary>
-    public string? 标题后缀 { get; set; }
-}
