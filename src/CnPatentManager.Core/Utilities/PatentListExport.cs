@@ -69,8 +69,7 @@ public static class PatentListExport
             row++;
         }
 
-        ws.Columns(2, 2).Style.DateFormat.Format = "yyyy-MM-dd";
-        foreach (var name in new[] { "公开日", "公告日", "失效日" })
+        foreach (var name in new[] { "申请日", "公开日", "公告日", "失效日" })
             ws.Column(Array.IndexOf(headers, name) + 1).Style.DateFormat.Format = "yyyy-MM-dd";
         ExcelExportHelper.FitColumns(workbook, ws);
         workbook.SaveAs(path);
