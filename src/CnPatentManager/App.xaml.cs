@@ -26,13 +26,28 @@ public partial class App : Application
 
         // 选库窗口关闭时不能结束程序；主窗口出现后改回“主窗口关闭即退出”
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        try
+        {
+            Start(e.Args);
+        }
+        catch (Exception ex)
+        {
+            // 启动失败（如没有 LocalDB、结构补丁出错）时还没有主窗口：提示、记录后退出，不留无窗口的进程
+            LogError("启动失败", ex);
+            MessageBox.Show("启动失败：" + ex.Message + "\n\n详情已写入 error.log。", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown();
+        }
+    }
+
+    private void Start(string[] args)
+    {
         ThemeManager.Load();
         DatabaseManager.RegisterFileAssociation();
 
         string? databaseName = null;
         try
         {
-            databaseName = DatabaseManager.ResolveDatabaseFromArgs(e.Args);
+            databaseName = DatabaseManager.ResolveDatabaseFromArgs(args);
         }
         catch (InvalidOperationException ex)
         {

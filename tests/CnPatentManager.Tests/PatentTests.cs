@@ -4,6 +4,7 @@ using CnPatentManager.Services;
 using CnPatentManager.Stubs;
 using CnPatentManager.Utilities;
 using Microsoft.EntityFrameworkCore;
+using System.Text.RegularExpressions;
 
 namespace CnPatentManager.Tests;
 
@@ -190,5 +191,32 @@ public class PatentTests
             new CnPatentApplicant { 申请号 = 发明号, 申请人 = "甲公司", 申请人序号 = 1, 是否为缴费人 = true },
             new CnPatentApplicant { 申请号 = 发明号, 申请人 = "乙公司", 申请人序号 = 2, 是否为缴费人 = true });
         await Assert.ThrowsAsync<DbUpdateException>(() => db.SaveChangesAsync());
+    }
+
+    [Fact]
+    public void SQLServer建表脚本_外键两端同类型且SETNULL不落在非空列()
+    {
+        using var db = new Data.PatentDbContext(new DbContextOptionsBuilder<Data.PatentDbContext>()
+            .UseSqlServer("Server=(localdb)\\MSSQLLocalDB;Database=脚本").Options);
+        var script = db.Database.GenerateCreateScript();
+        var 列 = new Dictionary<(string, string), (string 类型, bool 非空)>();
+        var 外键 = new List<(string 表, string[] 列, string 主表, string[] 主列, bool 置空)>();
+        foreach (Match t in Regex.Matches(script, @"CREATE TABLE \[(\w+)\] \((.*?)\n\);", RegexOptions.Singleline))
+        {
+            foreach (Match c in Regex.Matches(t.Groups[2].Value, @"^\s*\[(\w+)\] ([a-z0-9]+(?:\([^)]*\))?)(.*?),?\r?$", RegexOptions.Multiline))
+                列[(t.Groups[1].Value, c.Groups[1].Value)] = (c.Groups[2].Value, c.Groups[3].Value.Contains("NOT NULL"));
+            foreach (Match f in Regex.Matches(t.Groups[2].Value, @"FOREIGN KEY \(([^)]*)\) REFERENCES \[(\w+)\] \(([^)]*)\)(.*)"))
+                外键.Add((t.Groups[1].Value, 名(f.Groups[1].Value), f.Groups[2].Value, 名(f.Groups[3].Value), f.Groups[4].Value.Contains("SET NULL")));
+        }
+        static string[] 名(string s) => s.Split(',').Select(x => x.Trim(' ', '[', ']')).ToArray();
+
+        Assert.NotEmpty(外键);
+        foreach (var fk in 外键)
+            for (int i = 0; i < fk.列.Length; i++)
+            {
+                var (从, 主) = (列[(fk.表, fk.列[i])], 列[(fk.主表, fk.主列[i])]);
+                Assert.True(从.类型 == 主.类型, $"{fk.表}.{fk.列[i]} {从.类型} → {fk.主表}.{fk.主列[i]} {主.类型}");
+                Assert.False(fk.置空 && 从.非空, $"{fk.表}.{fk.列[i]} 非空却 ON DELETE SET NULL");
+            }
     }
 }

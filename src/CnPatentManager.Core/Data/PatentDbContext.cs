@@ -259,7 +259,7 @@ namespace CnPatentManager.Data
                     .WithMany()
                     .HasForeignKey(e => e.案件状态)
                     .HasPrincipalKey(s => s.案件状态)
-                    .OnDelete(DeleteBehavior.SetNull);
+                    .OnDelete(DeleteBehavior.Restrict);
             });
 
             // 申请人配置
@@ -1257,7 +1257,7 @@ namespace CnPatentManager.Data
                 entity.Property(e => e.排序码);
 
                 entity.Property(e => e.案件状态)
-                    .HasMaxLength(32);
+                    .HasMaxLength(20);
 
                 entity.Property(e => e.FillingStatus)
                     .HasMaxLength(255);

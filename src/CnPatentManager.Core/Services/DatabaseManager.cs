@@ -158,18 +158,16 @@ public static class DatabaseManager
         try
         {
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = $"CREATE DATABASE [{safeName}] ON (FILENAME = '{filePath}') FOR ATTACH";
+            cmd.CommandText = $"CREATE DATABASE [{safeName}] ON (FILENAME = N'{filePath}') FOR ATTACH";
             cmd.ExecuteNonQuery();
-            return attachedName;
         }
         catch
         {
             try
             {
                 using var cmd = conn.CreateCommand();
-                cmd.CommandText = $"CREATE DATABASE [{safeName}] ON (FILENAME = '{filePath}') FOR ATTACH_REBUILD_LOG";
+                cmd.CommandText = $"CREATE DATABASE [{safeName}] ON (FILENAME = N'{filePath}') FOR ATTACH_REBUILD_LOG";
                 cmd.ExecuteNonQuery();
-                return attachedName;
             }
             catch
             {
@@ -178,6 +176,14 @@ public static class DatabaseManager
                     "可能不是有效的 SQL Server 数据库文件、文件被占用，或本机已存在同名数据库。");
             }
         }
+
+        // 卸载前设的 SINGLE_USER 存在文件里：挂接后恢复多用户，程序的并发连接才能打开
+        using (var multiUser = conn.CreateCommand())
+        {
+            multiUser.CommandText = $"ALTER DATABASE [{safeName}] SET MULTI_USER";
+            multiUser.ExecuteNonQuery();
+        }
+        return attachedName;
     }
 
     /// <summary>卸载（detach）并让实例停止占用该文件。</summary>
@@ -230,6 +236,16 @@ public static class DatabaseManager
         string databaseName;
         string dataLogical = string.Empty;
         string logLogical = string.Empty;
+        using (var header = conn.CreateCommand())
+        {
+            // 数据库名称只在 HEADERONLY 的结果里；逻辑文件名取自 FILELISTONLY
+            header.CommandText = "RESTORE HEADERONLY FROM DISK = @path";
+            header.Parameters.AddWithValue("@path", bakPath);
+            using var reader = header.ExecuteReader();
+            if (!reader.Read())
+                throw new InvalidOperationException("无法读取备份文件内容，可能不是有效的 SQL Server 备份。");
+            databaseName = (string)reader["DatabaseName"];
+        }
         using (var info = conn.CreateCommand())
         {
             info.CommandText = "RESTORE FILELISTONLY FROM DISK = @path";
@@ -237,7 +253,6 @@ public static class DatabaseManager
             using var reader = info.ExecuteReader();
             if (!reader.Read())
                 throw new InvalidOperationException("无法读取备份文件内容，可能不是有效的 SQL Server 备份。");
-            databaseName = (string)reader["DatabaseName"];
             do
             {
                 var logicalName = (string)reader["LogicalName"];
