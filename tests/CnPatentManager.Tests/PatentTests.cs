@@ -24,6 +24,7 @@ public class PatentTests
         {
             var patent = Patent(发明号);
             patent.申请人列表.Add(new CnPatentApplicant { 申请号 = 发明号, 申请人 = "甲公司", 是否为缴费人 = true });
+            patent.申请人列表.Add(new CnPatentApplicant { 申请号 = 发明号, 申请人 = "乙公司", 申请人序号 = 2 });
             Assert.True(await new PatentService(db).AddPatentAsync(patent));
         }
 
@@ -35,7 +36,7 @@ public class PatentTests
             listed = Assert.Single(await service.GetAllPatentsAsync());
             Assert.Equal("发明", listed.专利类型);
             Assert.Equal("专利权维持", listed.案件状态);
-            Assert.Equal("甲公司", listed.当前权利人);
+            Assert.Equal("甲公司、乙公司", listed.当前权利人);   // 末次变更次序的全部申请人
             Assert.Contains("专利权维持", await service.GetPatentStatusListAsync());
         }
         using (var db = SqlServerStandIn.CreateContext(connection))

@@ -61,10 +61,10 @@ public class CnPatentBibliography
         get => CpqueryHelper.BuildDetailUrl(CpqueryId);
     }
 
-    /// <summary>当前权利人（从申请人列表动态获取，变更次序最大的申请人）</summary>
+    /// <summary>当前权利人（从申请人列表动态获取，变更次序最大的全部申请人，按申请人序号以「、」连接）</summary>
     [NotMapped]
-    public string 当前权利人 => 申请人列表?.OrderByDescending(a => a.变更次序)
-        .FirstOrDefault()?.申请人 ?? string.Empty;
+    public string 当前权利人 => string.Join("、", 申请人列表?.GroupBy(a => a.变更次序).OrderByDescending(g => g.Key)
+        .FirstOrDefault()?.OrderBy(a => a.申请人序号).Select(a => a.申请人) ?? []);
 
     /// <summary>创建时间</summary>
     public DateTime 创建时间 { get; set; } = DateTime.Now;
