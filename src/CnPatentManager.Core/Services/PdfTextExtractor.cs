@@ -73,8 +73,10 @@ toUnicodeDir {langDir}\CMap";
             if (process == null)
                 throw new Exception("Failed to start pdftotext process");
 
+            // 错误流异步读取，免得其写满管道缓冲时与标准输出互相等待
+            var errorTask = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
-            string error = process.StandardError.ReadToEnd();
+            string error = errorTask.GetAwaiter().GetResult();
             process.WaitForExit();
 
             if (process.ExitCode != 0 && !string.IsNullOrEmpty(error))
