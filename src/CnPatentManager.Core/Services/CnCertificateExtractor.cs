@@ -21,7 +21,7 @@ public static class CnCertificateExtractor
 
     // 【3】授权公告日：「授权公告日： 2017年 10 月 24 日」
     private static readonly Regex RegexGrantDate = new(
-        @"授\s*权\s*公\s*告\s*日：\s*(?<v>\s*\d{4}年\s*\d{2}月\s*\d{2}日)",
+        @"授\s*权\s*公\s*告\s*日：\s*(?<v>\s*\d{4}\s*年\s*\d{1,2}\s*月\s*\d{1,2}\s*日)",
         RegexOptions.Compiled);
 
     // 【4】发明创造名称：「发  明  名  称：……」
@@ -121,12 +121,12 @@ public static class CnCertificateExtractor
             }
         }
 
-        // 原始申请人（多人以分号或空白分隔）
+        // 原始申请人（多人以分号分隔；另在机构尾词后的空白处拆分，名称内的版式空白不拆）
         m = RegexOriginalApplicant.Match(text);
         if (m.Success)
         {
             var raw = m.Groups["v"].Value.Trim();
-            foreach (var part in Regex.Split(raw, @"[;；\s]+"))
+            foreach (var part in Regex.Split(raw, @"[;；]+|(?<=(?:公司|会社|大学|研究院|中心|所|医院|集团))\s+"))
             {
                 var normalized = Regex.Replace(part.Trim(), @"(?<=\p{Lo})\s+|\s+(?=\p{Lo})", "");
                 if (!string.IsNullOrEmpty(normalized) && !result.原始申请人.Contains(normalized))
