@@ -61,6 +61,25 @@ public class NoticeImportTests
         Assert.Equal(new[] { "张三", "李四" }, publication.发明人);
         Assert.Equal("F28D7/10 (2006.01)", publication.IPC分类号);
         Assert.StartsWith("本发明公开了一种自动换热装置", publication.摘要);
+
+        // 文字层的其他写法：日期数字与单位间留空、一位数月日、标签后无空白、无「日」；名称中的版式空格
+        var 证书 = CnCertificateExtractor.Extract("专利号：ZL 2016 1 0012345.8\n授权公告日： 2017年 7 月 18 日\n申请日时申请人：深圳市 某某 科技有限公司\n申请日时发明人：张三");
+        Assert.Equal(new DateTime(2017, 7, 18), 证书.公告日);
+        Assert.Equal("深圳市某某科技有限公司", Assert.Single(证书.原始申请人));
+        var 文本 = CnPublicationExtractor.Extract("(22)申请日 2016.1.5\n(43)申请公布日2016.05.04\n(45)授权公告日 2017年7月18\n");
+        Assert.Equal(new DateTime?[] { new(2016, 1, 5), new(2016, 5, 4), new(2017, 7, 18) }, new[] { 文本.申请日, 文本.公开日, 文本.公告日 });
+    }
+
+    [Fact]
+    public void 通知书期限遇节假日顺延_节假日日历读不出时报错而不当作无节假日()
+    {
+        var 日历 = Path.Combine(AppContext.BaseDirectory, "Data", "holiday-calendar", "CN");
+        Directory.CreateDirectory(日历);
+        File.WriteAllText(Path.Combine(日历, "2099.json"), "{");   // 损坏的缓存文件
+        Assert.Throws<InvalidOperationException>(() => CnDeadlineCalculator.FromStartDate(new DateTime(2099, 1, 2), 1));
+
+        File.WriteAllText(Path.Combine(日历, "2099.json"), """{"dates":[{"date":"2099-02-02","type":"public_holiday"}]}""");
+        Assert.Equal(new DateTime(2099, 2, 3), CnDeadlineCalculator.FromStartDate(new DateTime(2099, 1, 2), 1));
     }
 
     [Fact]
@@ -117,10 +136,16 @@ public class NoticeImportTests
         using var db = 有一件专利的库();
         var service = new OfficeNoticeImportService(db);
 
-        var extracted = await service.ExtractFromPdfFilesAsync(new[] { Pdf("notice.pdf"), Pdf("certificate.pdf"), Pdf("scan.pdf") });
-        var (file, reason) = Assert.Single(extracted.Failures);
-        Assert.Equal(Pdf("scan.pdf"), file);
-        Assert.Contains("无文字层", reason);
+        // 每个操作符都报错的损坏 PDF：pdftotext 写满错误流，读取不得卡死
+        var damaged = Path.Combine(Path.GetTempPath(), $"damaged_{Guid.NewGuid():N}.pdf");
+        var ops = string.Concat(Enumerable.Repeat("0 0 zz\n", 10000));
+        File.WriteAllText(damaged, $"%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj 2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj " +
+            $"3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 9 9]/Contents 4 0 R>>endobj 4 0 obj<</Length {ops.Length}>>stream\n{ops}endstream endobj trailer<</Root 1 0 R>>");
+
+        var extracted = await service.ExtractFromPdfFilesAsync(new[] { Pdf("notice.pdf"), Pdf("certificate.pdf"), Pdf("scan.pdf"), damaged })
+            .WaitAsync(TimeSpan.FromMinutes(1));
+        Assert.Equal(new[] { Pdf("scan.pdf"), damaged }, extracted.Failures.Select(f => f.FilePath));
+        Assert.All(extracted.Failures, f => Assert.Contains("无文字层", f.Reason));
 
         await service.ImportNoticesAsync(extracted.Items);
         await service.ImportNoticesAsync(extracted.Items);
