@@ -146,6 +146,7 @@ public class NoticeImportTests
             .WaitAsync(TimeSpan.FromMinutes(1));
         Assert.Equal(new[] { Pdf("scan.pdf"), damaged }, extracted.Failures.Select(f => f.FilePath));
         Assert.All(extracted.Failures, f => Assert.Contains("无文字层", f.Reason));
+        File.Delete(damaged);
 
         await service.ImportNoticesAsync(extracted.Items);
         await service.ImportNoticesAsync(extracted.Items);
