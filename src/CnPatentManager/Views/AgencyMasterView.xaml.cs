@@ -25,7 +25,7 @@ public partial class AgencyMasterView : UserControl
         Utilities.DetailsViewFrameHelper.Attach(AgencyDataGrid);
         Utilities.GridHeaderHelper.ApplyAccessHeader(AgencyDataGrid);
         Utilities.GridSortHelper.ApplySort(AgencyDataGrid, "AgencyMaster");
-        AgencyDataGrid.GridCopyOption = GridCopyOption.CutData;
+        AgencyDataGrid.GridCopyOption = GridCopyOption.CopyData | GridCopyOption.CutData;
     }
 
     private async void AgencyMasterView_Loaded(object sender, RoutedEventArgs e)

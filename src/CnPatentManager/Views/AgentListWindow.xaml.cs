@@ -33,7 +33,7 @@ public partial class AgentListWindow : Window
         GridColumnAutoFitHelper.Attach(AgentDataGrid);
         GridHeaderHelper.ApplyAccessHeader(AgentDataGrid);
 
-        AgentDataGrid.GridCopyOption = GridCopyOption.CutData;
+        AgentDataGrid.GridCopyOption = GridCopyOption.CopyData | GridCopyOption.CutData;
     }
 
     private async void AgentListWindow_Loaded(object sender, RoutedEventArgs e)

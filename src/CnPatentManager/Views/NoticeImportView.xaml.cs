@@ -29,7 +29,7 @@ namespace CnPatentManager.Views
             GridColumnAutoFitHelper.Attach(NoticeDataGrid);
             GridHeaderHelper.ApplyAccessHeader(NoticeDataGrid);
             GridSortHelper.ApplySort(NoticeDataGrid, "OfficeNotices");
-            NoticeDataGrid.GridCopyOption = Syncfusion.UI.Xaml.Grid.GridCopyOption.CutData;
+            NoticeDataGrid.GridCopyOption = Syncfusion.UI.Xaml.Grid.GridCopyOption.CopyData | Syncfusion.UI.Xaml.Grid.GridCopyOption.CutData;
         }
 
         private async void NoticeImportView_Loaded(object sender, RoutedEventArgs e)
