@@ -32,6 +32,12 @@ namespace CnPatentManager.Views
         // 当前范围内的专利件数，用于「专利生命周期状态」等区块显示
         private int _scopePatentCount;
 
+        // 代码设置筛选下拉框选中项期间为 true，此时不由选择事件触发加载（由 Loaded 统一加载）
+        private bool _settingScopeFilter;
+
+        // 每次加载递增；等待返回后版本已变的旧加载不再写入结果
+        private int _loadVersion;
+
         private List<AnnuityReceipt> _allReceipts = new List<AnnuityReceipt>();
         private List<CnPatentBibliography> _allPatents = new List<CnPatentBibliography>();
         
@@ -52,7 +58,6 @@ namespace CnPatentManager.Views
             // null/空/「全部」视为不做权利人过滤
             if (string.IsNullOrEmpty(_selectedApplicant) || _selectedApplicant == "全部")
             {
-                _scopeApplicationNumbers = null;
                 return null;
             }
 
@@ -67,8 +72,7 @@ namespace CnPatentManager.Views
                 .Distinct()
                 .ToListAsync();
 
-            _scopeApplicationNumbers = scopeNumbers.ToHashSet(StringComparer.Ordinal);
-            return _scopeApplicationNumbers;
+            return scopeNumbers.ToHashSet(StringComparer.Ordinal);
         }
 
         private List<CnPatentBibliography> ApplyScope(List<CnPatentBibliography> source)
@@ -85,15 +89,19 @@ namespace CnPatentManager.Views
         
         private async Task LoadDashboardDataAsync()
         {
+            var version = ++_loadVersion;
             try
             {
-                await ComputeScopeAsync();
+                var scopeNumbers = await ComputeScopeAsync();
+                if (version != _loadVersion) return;
+                _scopeApplicationNumbers = scopeNumbers;
 
                 using var scope = ((App)Application.Current).Services.CreateScope();
                 var patentService = scope.ServiceProvider.GetRequiredService<IPatentService>();
                 var annuityService = scope.ServiceProvider.GetRequiredService<IAnnuityService>();
 
                 var allPatents = await patentService.GetAllPatentsAsync();
+                if (version != _loadVersion) return;
                 _allPatents = ApplyScope(allPatents);
                 _scopePatentCount = _allPatents.Count;
                 TotalPatentsText.Text = _allPatents.Count.ToString();
@@ -101,6 +109,7 @@ namespace CnPatentManager.Views
                 BuildPatentTypeRows(BuildPatentTypeData(_allPatents), _allPatents.Count);
 
                 var unpaidAnnuities = ApplyScope(await annuityService.GetUnpaidAnnuityAsync());
+                if (version != _loadVersion) return;
 
                 DueAnnuityText.Text = unpaidAnnuities.Count.ToString();
 
@@ -128,9 +137,12 @@ namespace CnPatentManager.Views
                 LoadAnnuityCalendar(unpaidAnnuities);
                 LoadLifecycleDistribution(_allPatents);
                 await LoadFeeReductionDistributionAsync();
+                if (version != _loadVersion) return;
                 await LoadGapAlertsAsync();
+                if (version != _loadVersion) return;
 
                 await LoadAnnuityTrendDataAsync();
+                if (version != _loadVersion) return;
 
                 UpdateScopeHint();
             }
@@ -380,11 +392,13 @@ namespace CnPatentManager.Views
 
         private async Task LoadFeeReductionDistributionAsync()
         {
+            var version = _loadVersion;
             FeeReductionPanel.Children.Clear();
             using var scope = ((App)Application.Current).Services.CreateScope();
             var ctx = scope.ServiceProvider.GetRequiredService<PatentDbContext>();
 
             var plans = await ctx.年度计划.AsNoTracking().Where(p => p.是否应缴).ToListAsync();
+            if (version != _loadVersion) return;
             if (_scopeApplicationNumbers != null)
                 plans = plans.Where(p => _scopeApplicationNumbers.Contains(p.申请号)).ToList();
 
@@ -426,6 +440,7 @@ namespace CnPatentManager.Views
 
         private async Task LoadGapAlertsAsync()
         {
+            var version = _loadVersion;
             GapAlertPanel.Children.Clear();
             using var scope = ((App)Application.Current).Services.CreateScope();
             var ctx = scope.ServiceProvider.GetRequiredService<PatentDbContext>();
@@ -443,6 +458,7 @@ namespace CnPatentManager.Views
 
             var missing = await missingQuery.CountAsync();
             var notice = await noticeQuery.CountAsync();
+            if (version != _loadVersion) return;
 
             var danger = Res("DangerBrush", "#C42B1C");
             var muted = Res("TextTertiaryBrush", "#87878F");
@@ -580,10 +596,12 @@ namespace CnPatentManager.Views
         {
             try
             {
+                var version = _loadVersion;
                 using var scope = ((App)Application.Current).Services.CreateScope();
                 var receiptService = scope.ServiceProvider.GetRequiredService<IReceiptService>();
 
                 var receipts = await receiptService.GetAllReceiptsAsync();
+                if (version != _loadVersion) return;
                 _allReceipts = _scopeApplicationNumbers == null
                     ? receipts
                     : receipts.Where(r => _scopeApplicationNumbers.Contains(r.申请号)).ToList();
@@ -626,6 +644,7 @@ namespace CnPatentManager.Views
                 var scopeOptions = new List<string> { "全部" };
                 scopeOptions.AddRange(applicants.Where(a => !string.IsNullOrWhiteSpace(a)));
                 
+                _settingScopeFilter = true;
                 ScopeFilterComboBox.ItemsSource = scopeOptions;
                 
                 if (!string.IsNullOrEmpty(_sessionSelectedApplicant) && scopeOptions.Contains(_sessionSelectedApplicant))
@@ -636,6 +655,7 @@ namespace CnPatentManager.Views
                 {
                     ScopeFilterComboBox.SelectedIndex = 0;
                 }
+                _settingScopeFilter = false;
             }
             catch (Exception ex)
             {
@@ -653,6 +673,7 @@ namespace CnPatentManager.Views
             
             _selectedApplicant = selected;
             _sessionSelectedApplicant = selected;
+            if (_settingScopeFilter) return;
             await LoadDashboardDataAsync();
         }
         
