@@ -162,7 +162,7 @@ namespace CnPatentManager.Views
         }
 
         /// <summary>
-        /// 设置指定申请人为缴费人，自动取消同"申请号+变更"下的其他缴费人。
+        /// 设置指定申请人为缴费人；同"申请号+变更"下已有其他缴费人时服务拒绝设置。
         /// 失败时提示并重新加载列表。
         /// </summary>
         private async Task HandlePayerChangeAsync(CnPatentApplicant applicant)
