@@ -51,7 +51,7 @@ public partial class AddPatentWindow : Window
             _pdfViewerReady = true;
             if (!string.IsNullOrEmpty(_currentPdfPath))
             {
-                PdfViewer.CoreWebView2.Navigate(_currentPdfPath!);
+                PdfViewer.CoreWebView2.Navigate(new Uri(_currentPdfPath!).AbsoluteUri);
                 PdfTitle.Text = System.IO.Path.GetFileName(_currentPdfPath!);
             }
         }
@@ -115,7 +115,7 @@ public partial class AddPatentWindow : Window
             // 切换预览到新 PDF
             if (_pdfViewerReady && PdfViewer.CoreWebView2 != null)
             {
-                PdfViewer.CoreWebView2.Navigate(pdf);
+                PdfViewer.CoreWebView2.Navigate(new Uri(pdf).AbsoluteUri);
                 PdfTitle.Text = System.IO.Path.GetFileName(pdf);
             }
 

@@ -34,7 +34,7 @@ public partial class PaymentOrderImportPreviewWindow : Window
             _webViewReady = true;
             if (OrderDataGrid.SelectedItem is ExtractedPaymentOrderData order && !string.IsNullOrEmpty(order.FilePath))
             {
-                PdfViewer.CoreWebView2.Navigate(order.FilePath);
+                PdfViewer.CoreWebView2.Navigate(new Uri(order.FilePath).AbsoluteUri);
                 PdfTitle.Text = System.IO.Path.GetFileName(order.FilePath);
             }
         }
@@ -68,7 +68,7 @@ public partial class PaymentOrderImportPreviewWindow : Window
             {
                 try
                 {
-                    PdfViewer.CoreWebView2.Navigate(order.FilePath);
+                    PdfViewer.CoreWebView2.Navigate(new Uri(order.FilePath).AbsoluteUri);
                     PdfTitle.Text = System.IO.Path.GetFileName(order.FilePath);
                 }
                 catch (Exception ex)

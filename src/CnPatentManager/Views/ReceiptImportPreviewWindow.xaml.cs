@@ -47,7 +47,7 @@ namespace CnPatentManager.Views
                 _webViewReady = true;
                 if (ReceiptDataGrid.SelectedItem is ExtractedReceiptData r && !string.IsNullOrEmpty(r.FilePath))
                 {
-                    PdfViewer.CoreWebView2.Navigate(r.FilePath);
+                    PdfViewer.CoreWebView2.Navigate(new Uri(r.FilePath).AbsoluteUri);
                     PdfTitle.Text = System.IO.Path.GetFileName(r.FilePath);
                 }
             }
@@ -90,7 +90,7 @@ namespace CnPatentManager.Views
                 {
                     try
                     {
-                        PdfViewer.CoreWebView2.Navigate(receipt.FilePath);
+                        PdfViewer.CoreWebView2.Navigate(new Uri(receipt.FilePath).AbsoluteUri);
                         PdfTitle.Text = System.IO.Path.GetFileName(receipt.FilePath);
                     }
                     catch (Exception ex)
