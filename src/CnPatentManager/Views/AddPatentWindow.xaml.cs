@@ -353,7 +353,7 @@ public partial class AddPatentWindow : Window
 
         if (clean.Length == 0) { Set(string.Empty, plain); return; }
         if (clean.Length < 13) { Set($"还差 {13 - clean.Length} 位（共 13 位，当前 {clean.Length} 位）", plain); return; }
-        if (!clean.StartsWith("20")) { Set(string.Empty, colored); return; }
+        if (!clean.StartsWith("20")) { Set($"前 4 位须为申请年份，以 20 开头（当前 '{clean.Substring(0, 4)}'）", colored); return; }
         if ("123689".IndexOf(clean[4]) < 0) { Set($"第 5 位须为 1/2/3/6/8/9（专利类型位，当前 '{clean[4]}'）", colored); return; }
         var needCheck = PatentNumberValidator.CalculateCheckDigit(clean.Substring(0, 12));
         char needC = needCheck.Length == 13 ? needCheck[12] : '?';

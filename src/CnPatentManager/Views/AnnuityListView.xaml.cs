@@ -163,7 +163,9 @@ public partial class AnnuityListView : UserControl
                     if (plans[i].Id == restoreId)
                     {
                         AnnuityDataGrid.SelectedItem = plans[i];
-                        AnnuityDataGrid.ScrollInView(new Syncfusion.UI.Xaml.ScrollAxis.RowColumnIndex(i + 1, 0));
+                        // 按表格显示顺序（含排序）定位行
+                        var shownIndex = AnnuityDataGrid.View.Records.ToList().FindIndex(r => r.Data == plans[i]);
+                        AnnuityDataGrid.ScrollInView(new Syncfusion.UI.Xaml.ScrollAxis.RowColumnIndex(shownIndex + 1, 0));
                         break;
                     }
                 }

@@ -213,6 +213,7 @@ public partial class DatabaseSelectWindow : Window
             // 才能把 .mdf / .cnpatdb 复制出来。
             await Task.Run(() => DatabaseManager.DetachDatabase(info.Name));
 
+            string? reattachError = null;
             try
             {
                 File.Copy(dataFile, dialog.FileName, overwrite: true);
@@ -227,6 +228,7 @@ public partial class DatabaseSelectWindow : Window
                 catch (Exception reattachEx)
                 {
                     App.LogError($"导出后重新挂接数据库失败", reattachEx);
+                    reattachError = reattachEx.Message;
                 }
             }
 
@@ -234,8 +236,11 @@ public partial class DatabaseSelectWindow : Window
                 $"已导出数据库文件（只需这一个文件）：\n{dialog.FileName}\n\n" +
                 "对方安装本软件后，双击该文件即可打开对应数据库" +
                 "（对方机器上缺少事务日志时，SQL Server 会自动重建，无需手工处理）。\n" +
-                "本机数据库不受影响，已挂回原位置。",
-                "导出成功", MessageBoxButton.OK, MessageBoxImage.Information);
+                (reattachError == null
+                    ? "本机数据库不受影响，已挂回原位置。"
+                    : $"但本机数据库重新挂接失败（{reattachError}），请用“打开文件…”重新打开：\n{dataFile}"),
+                "导出成功", MessageBoxButton.OK,
+                reattachError == null ? MessageBoxImage.Information : MessageBoxImage.Warning);
 
             await RefreshDatabasesAsync();
         }

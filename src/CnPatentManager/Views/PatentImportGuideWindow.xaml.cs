@@ -86,7 +86,7 @@ public partial class PatentImportGuideWindow : Window
         var open = new OpenFileDialog
         {
             Title = "选择要导入的 Excel 文件",
-            Filter = "Excel 文件 (*.xlsx;*.xls)|*.xlsx;*.xls|所有文件 (*.*)|*.*"
+            Filter = "Excel 文件 (*.xlsx)|*.xlsx|所有文件 (*.*)|*.*"
         };
         if (open.ShowDialog() == true)
         {

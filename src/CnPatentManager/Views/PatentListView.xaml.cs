@@ -87,6 +87,7 @@ namespace CnPatentManager.Views
                 return;
             }
 
+            var 原放弃日期 = selected.放弃日期;
             try
             {
                 selected.是否放弃 = abandon;
@@ -96,6 +97,9 @@ namespace CnPatentManager.Views
                 var patentService = scope.ServiceProvider.GetRequiredService<IPatentService>();
                 if (!await patentService.UpdatePatentAsync(selected))
                 {
+                    // 未保存：记录恢复为原放弃状态与日期
+                    selected.是否放弃 = !abandon;
+                    selected.放弃日期 = 原放弃日期;
                     MessageBox.Show("保存失败，请稍后重试。", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -104,6 +108,8 @@ namespace CnPatentManager.Views
             }
             catch (Exception ex)
             {
+                selected.是否放弃 = !abandon;
+                selected.放弃日期 = 原放弃日期;
                 MessageBox.Show("保存失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -342,6 +348,11 @@ namespace CnPatentManager.Views
             }
             catch (Exception ex)
             {
+                if (sender is Button btn)
+                {
+                    btn.IsEnabled = true;
+                    btn.Content = new IconLabel { Glyph = "\uE896", Text = "导入Excel" };
+                }
                 App.LogError("导入专利失败", ex);
                 MessageBox.Show($"导入失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             }
