@@ -101,6 +101,12 @@ public class NoticeImportTests
         Assert.Equal(("等年登印费", 3, "CN105123456A"), (patent.案件状态, patent.首年年度!.Value, patent.公开号));
         Assert.Equal("深圳市某某科技有限公司", db.申请人.Single().申请人);
         Assert.Equal(2, db.发明人.Count());
+
+        // 库中没有的申请号按局函新建专利，同样存下公告号与公告日
+        using var 空库 = SqlServerStandIn.CreateContext();
+        await new OfficeNoticeImportService(空库).ImportNoticesAsync(new[] { (Pdf("certificate.pdf"), 读("certificate.pdf")) });
+        var created = 空库.专利著录项.Single();
+        Assert.Equal(("CN105123456B", new DateTime(2017, 7, 18)), (created.公告号, created.公告日!.Value));
     }
 
     [Fact]
@@ -131,7 +137,7 @@ public class NoticeImportTests
     }
 
     [Fact]
-    public async Task 无文字层的PDF进失败清单_已导入的通知书不重复_无发文序号的证书不拖垮整批()
+    public async Task 无文字层的PDF进失败清单_已导入或同批重复的通知书不重复_无发文序号的证书不拖垮整批()
     {
         using var db = 有一件专利的库();
         var service = new OfficeNoticeImportService(db);
@@ -142,7 +148,7 @@ public class NoticeImportTests
         File.WriteAllText(damaged, $"%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj 2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj " +
             $"3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 9 9]/Contents 4 0 R>>endobj 4 0 obj<</Length {ops.Length}>>stream\n{ops}endstream endobj trailer<</Root 1 0 R>>");
 
-        var extracted = await service.ExtractFromPdfFilesAsync(new[] { Pdf("notice.pdf"), Pdf("certificate.pdf"), Pdf("scan.pdf"), damaged })
+        var extracted = await service.ExtractFromPdfFilesAsync(new[] { Pdf("notice.pdf"), Pdf("certificate.pdf"), Pdf("scan.pdf"), damaged, Pdf("notice.pdf") })
             .WaitAsync(TimeSpan.FromMinutes(1));
         Assert.Equal(new[] { Pdf("scan.pdf"), damaged }, extracted.Failures.Select(f => f.FilePath));
         Assert.All(extracted.Failures, f => Assert.Contains("无文字层", f.Reason));
