@@ -76,6 +76,7 @@ public class PatentTests
             Row(2, "CN202310123456.6", "一种测试装置", "甲公司;乙公司");
             Row(3, "202220000123", "一种新型夹具", "甲公司");   // 12 位，自动补校验位
             Row(4, "1999", "格式不对", "甲公司");
+            ws.Cell(2, 12).Value = 85;   // 历史写法（减 85%），折算为 0.15
             wb.SaveAs(path);
         }
 
@@ -93,8 +94,11 @@ public class PatentTests
         Assert.True(await db.专利著录项.AnyAsync(p => p.申请号 == 新型号));
 
         Assert.Equal(2, (await service.ImportFromExcelAsync(path)).SkippedCount);
+        patent.年度计划列表.Clear();   // 更新时按接管首年重建年度计划，费减同样折算
+        await db.SaveChangesAsync();
         var updated = await service.ImportFromExcelAsync(path, PatentImportDuplicateStrategy.Update);
         Assert.Equal(2, updated.UpdatedCount);
+        Assert.Equal(new[] { 0.15m }, await db.年度计划.Where(p => p.申请号 == 发明号).Select(p => p.费减).Distinct().ToListAsync());
         Assert.Equal(2, await db.申请人.CountAsync(a => a.申请号 == 发明号));   // 名单未变，不新增变更批次
         File.Delete(path);
     }
