@@ -50,9 +50,13 @@ public class PaymentOrderReceiptImportTests
         Assert.Equal("上海另一公司", data.费用明细[2].票据抬头);
         Assert.Null(data.费用明细[2].统一社会信用代码);
 
-        var result = await service.ImportPaymentOrdersAsync(new() { data });
+        // 同批另一张订单的明细存不进（序号重复违反 UQ_订单序号）：它不留订单头，也不拖垮后面的订单
+        var bad = await 提取订单(service);
+        bad.订单号 = "2024031500099999999";
+        bad.费用明细[1].序号 = bad.费用明细[0].序号;
+        var result = await service.ImportPaymentOrdersAsync(new() { bad, data });
 
-        Assert.Equal(1, result.SuccessCount);
+        Assert.Equal((1, 1), (result.SuccessCount, result.FailedCount));
         var order = await db.缴费订单.Include(o => o.订单明细列表).SingleAsync();
         Assert.Equal(2700m, order.缴费金额);
         Assert.Equal(new DateTime(2024, 3, 15, 10, 25, 0), order.支付时间);
