@@ -434,24 +434,24 @@ namespace CnPatentManager.Migrations
                 SELECT 
                     p.申请号,
                     p.申请日,
-                    FLOOR(DATEDIFF(DAY, p.申请日,
+                    DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 AS 年度,
+                    ) + 1 AS 年度,
                     p.专利类型,
                     CAST(
                         price.价格 * 
                         CASE 
-                            WHEN FLOOR(DATEDIFF(DAY, p.申请日,
+                            WHEN DATEDIFF(YEAR, p.申请日,
                                 CASE 
-                                    WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                    THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                    ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                    WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                    THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                    ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                 END
-                            ) / 365.25) + 1 < vay.首年年费年度 + 10 
+                            ) + 1 < vay.首年年费年度 + 10 
                             THEN vay.费减 
                             ELSE 1 
                         END
@@ -459,24 +459,24 @@ namespace CnPatentManager.Migrations
                     CAST(
                         CASE 
                             WHEN CASE 
-                                    WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                    THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                    ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                    WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                    THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                    ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                 END < GETDATE()
                             THEN 
                                 GREATEST(0,
                                     (DATEDIFF(MONTH, 
                                         CASE 
-                                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                         END,
                                         GETDATE()
                                     ) + CASE 
                                         WHEN DAY(CASE 
-                                                WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                                THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                                ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                                WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                                THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                                ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                             END) < DAY(GETDATE()) 
                                         THEN 1 
                                         ELSE 0 
@@ -486,13 +486,13 @@ namespace CnPatentManager.Migrations
                         END
                     AS decimal(10,2)) AS 滞纳金,
                     DATEADD(YEAR, 
-                        FLOOR(DATEDIFF(DAY, p.申请日,
+                        DATEDIFF(YEAR, p.申请日,
                             CASE 
-                                WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                             END
-                        ) / 365.25) + 1,
+                        ),
                         p.申请日
                     ) AS 到期日
                 FROM tblCnPatentBibliography p
@@ -501,45 +501,45 @@ namespace CnPatentManager.Migrations
                 WHERE 
                     p.申请日 IS NOT NULL
                     AND p.案件状态 = N'专利权维持'
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 > vay.首年年费年度
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    ) + 1 > vay.首年年费年度
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 <= vay.末年年费年度
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    ) + 1 <= vay.末年年费年度
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 >= vay.接管首年
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    ) + 1 >= vay.接管首年
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 <= vay.接管末年
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    ) + 1 <= vay.接管末年
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 = price.年度
+                    ) + 1 = price.年度
                     AND CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END BETWEEN DATEADD(MONTH, -6, GETDATE()) AND DATEADD(MONTH, 1, GETDATE())
             ");
 

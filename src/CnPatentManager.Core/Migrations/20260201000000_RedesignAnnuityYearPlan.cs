@@ -63,36 +63,36 @@ namespace CnPatentManager.Migrations
                 SELECT 
                     p.申请号,
                     p.申请日,
-                    CAST(FLOOR(DATEDIFF(DAY, p.申请日,
+                    CAST(DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 AS INT) AS 年度,
+                    ) + 1 AS INT) AS 年度,
                     p.专利类型,
                     CAST(price.价格 * py.费减 AS decimal(10,2)) AS 年费,
                     CAST(
                         CASE 
                             WHEN CASE 
-                                    WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                    THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                    ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                    WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                    THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                    ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                 END < GETDATE()
                             THEN 
                                 GREATEST(0,
                                     (DATEDIFF(MONTH, 
                                         CASE 
-                                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                         END,
                                         GETDATE()
                                     ) + CASE 
                                         WHEN DAY(CASE 
-                                                WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                                THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                                ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                                WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                                THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                                ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                             END) < DAY(GETDATE()) 
                                         THEN 1 
                                         ELSE 0 
@@ -102,13 +102,13 @@ namespace CnPatentManager.Migrations
                         END
                     AS decimal(10,2)) AS 滞纳金,
                     DATEADD(YEAR, 
-                        FLOOR(DATEDIFF(DAY, p.申请日,
+                        DATEDIFF(YEAR, p.申请日,
                             CASE 
-                                WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                             END
-                        ) / 365.25) + 1,
+                        ),
                         p.申请日
                     ) AS 到期日
                 FROM tblCnPatentBibliography p
@@ -118,17 +118,17 @@ namespace CnPatentManager.Migrations
                     p.申请日 IS NOT NULL
                     AND p.案件状态 = N'专利权维持'
                     AND py.是否应缴 = 1
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 = py.年度
+                    ) + 1 = py.年度
                     AND CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END BETWEEN DATEADD(MONTH, -6, GETDATE()) AND DATEADD(MONTH, 1, GETDATE())
             ");
 
@@ -211,24 +211,24 @@ namespace CnPatentManager.Migrations
                 SELECT 
                     p.申请号,
                     p.申请日,
-                    CAST(FLOOR(DATEDIFF(DAY, p.申请日,
+                    CAST(DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日) > GETDATE()
+                            THEN DATEADD(YEAR, YEAR(GETDATE()) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 AS INT) AS 年度,
+                    ) + 1 AS INT) AS 年度,
                     p.专利类型,
                     CAST(price.价格 * vay.费减 AS decimal(10,2)) AS 年费,
                     CAST(0 AS decimal(10,2)) AS 滞纳金,
                     DATEADD(YEAR, 
-                        FLOOR(DATEDIFF(DAY, p.申请日,
+                        DATEDIFF(YEAR, p.申请日,
                             CASE 
-                                WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                WHEN DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日) > GETDATE()
+                                THEN DATEADD(YEAR, YEAR(GETDATE()) - 1 - YEAR(p.申请日), p.申请日)
+                                ELSE DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日)
                             END
-                        ) / 365.25) + 1,
+                        ),
                         p.申请日
                     ) AS 到期日
                 FROM tblCnPatentBibliography p
@@ -237,27 +237,27 @@ namespace CnPatentManager.Migrations
                 WHERE 
                     p.申请日 IS NOT NULL
                     AND p.案件状态 = N'专利权维持'
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日) > GETDATE()
+                            THEN DATEADD(YEAR, YEAR(GETDATE()) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 > vay.首年年费年度
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    ) + 1 > vay.首年年费年度
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日) > GETDATE()
+                            THEN DATEADD(YEAR, YEAR(GETDATE()) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 <= vay.末年年费年度
-                    AND FLOOR(DATEDIFF(DAY, p.申请日,
+                    ) + 1 <= vay.末年年费年度
+                    AND DATEDIFF(YEAR, p.申请日,
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日) > GETDATE()
+                            THEN DATEADD(YEAR, YEAR(GETDATE()) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日)
                         END
-                    ) / 365.25) + 1 = price.年度
+                    ) + 1 = price.年度
             ");
 
             migrationBuilder.Sql(@"

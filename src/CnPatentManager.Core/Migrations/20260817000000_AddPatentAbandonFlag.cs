@@ -65,25 +65,25 @@ namespace CnPatentManager.Migrations
                 CROSS APPLY (
                     SELECT 
                         CASE 
-                            WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                            THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                            ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                            WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                            THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                            ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                         END AS 生日,
-                        CAST(FLOOR(DATEDIFF(DAY, p.申请日,
+                        CAST(DATEDIFF(YEAR, p.申请日,
                             CASE 
-                                WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                             END
-                        ) / 365.25) + 1 AS INT) AS 当前年度,
+                        ) + 1 AS INT) AS 当前年度,
                         DATEADD(YEAR, 
-                            FLOOR(DATEDIFF(DAY, p.申请日,
+                            DATEDIFF(YEAR, p.申请日,
                                 CASE 
-                                    WHEN DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日)) > GETDATE()
-                                    THEN DATEFROMPARTS(YEAR(GETDATE()) - 1, MONTH(p.申请日), DAY(p.申请日))
-                                    ELSE DATEFROMPARTS(YEAR(GETDATE()), MONTH(p.申请日), DAY(p.申请日))
+                                    WHEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日) > DATEADD(MONTH, 1, GETDATE())
+                                    THEN DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - 1 - YEAR(p.申请日), p.申请日)
+                                    ELSE DATEADD(YEAR, YEAR(DATEADD(MONTH, 1, GETDATE())) - YEAR(p.申请日), p.申请日)
                                 END
-                            ) / 365.25) + 1,
+                            ),
                             p.申请日
                         ) AS 到期日
                 ) d
@@ -93,7 +93,7 @@ namespace CnPatentManager.Migrations
                     AND p.案件状态 = N'专利权维持'
                     AND py.是否应缴 = 1
                     AND d.当前年度 = py.年度
-                    AND (p.公告日 IS NULL OR d.当前年度 > FLOOR(DATEDIFF(DAY, p.申请日, p.公告日) / 365.25) + 1)
+                    AND (p.公告日 IS NULL OR d.当前年度 > DATEDIFF(YEAR, p.申请日, p.公告日) + CASE WHEN DATEADD(YEAR, DATEDIFF(YEAR, p.申请日, p.公告日), p.申请日) > p.公告日 THEN 0 ELSE 1 END)
                     AND d.生日 BETWEEN DATEADD(MONTH, -6, GETDATE()) AND DATEADD(MONTH, 1, GETDATE())
             ");
 
