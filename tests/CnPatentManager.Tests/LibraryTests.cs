@@ -1,10 +1,13 @@
 using ClosedXML.Excel;
+using CnPatentManager.Migrations;
 using CnPatentManager.Models;
 using CnPatentManager.Services;
 using CnPatentManager.Stubs;
 using CnPatentManager.Utilities;
 using CnPatentManager.Views;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using static CnPatentManager.Tests.PatentTests;
 
 namespace CnPatentManager.Tests;
@@ -165,5 +168,17 @@ public class LibraryTests
         OnlinePaymentBatchExport.WriteSheet(ws, rows);
         Assert.Equal(OnlinePaymentBatchExport.Headers[1], ws.Cell(1, 2).GetString());
         Assert.Equal((发明号, "91110000100000000A", 135d), (ws.Cell(2, 2).GetString(), ws.Cell(2, 5).GetString(), ws.Cell(2, 8).GetDouble()));
+    }
+
+    [Fact]
+    public void 迁移_客户旧列改到对应新列_加非空列有默认值()
+    {
+        var 改名 = new AddCustomerContactTable().UpOperations.OfType<RenameColumnOperation>().Select(o => (o.Name, o.NewName));
+        Assert.Equal(new[] { ("缩写", "简称"), ("邮编", "邮政编码"), ("法定代表人", "法人代表"), ("地址", "注册地址") }, 改名);
+        // 非空列加到已有行的表上，须带默认值或自增，否则升级/回滚中止
+        var 无默认 = typeof(AddCustomerContactTable).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Migration)))
+            .Select(t => (Migration)Activator.CreateInstance(t)!).SelectMany(m => m.UpOperations.Concat(m.DownOperations))
+            .OfType<AddColumnOperation>().Where(c => !c.IsNullable && c.DefaultValue == null && c.DefaultValueSql == null && c["SqlServer:Identity"] == null);
+        Assert.Empty(无默认.Select(c => $"{c.Table}.{c.Name}"));
     }
 }

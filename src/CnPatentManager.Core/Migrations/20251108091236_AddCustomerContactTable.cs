@@ -34,14 +34,17 @@ namespace CnPatentManager.Migrations
                 name: "开户行",
                 table: "tblCustomer");
 
-            migrationBuilder.DropColumn(
-                name: "缩写",
-                table: "tblCustomer");
-
             migrationBuilder.RenameColumn(
-                name: "银行账号",
+                name: "缩写",
                 table: "tblCustomer",
-                newName: "固定电话");
+                newName: "简称");
+
+            migrationBuilder.AddColumn<string>(
+                name: "固定电话",
+                table: "tblCustomer",
+                type: "nvarchar(50)",
+                maxLength: 50,
+                nullable: true);
 
             migrationBuilder.RenameColumn(
                 name: "邮编",
@@ -51,7 +54,7 @@ namespace CnPatentManager.Migrations
             migrationBuilder.RenameColumn(
                 name: "法定代表人",
                 table: "tblCustomer",
-                newName: "邮箱");
+                newName: "法人代表");
 
             migrationBuilder.RenameColumn(
                 name: "地址",
@@ -66,7 +69,7 @@ namespace CnPatentManager.Migrations
                 nullable: true);
 
             migrationBuilder.AddColumn<string>(
-                name: "法人代表",
+                name: "邮箱",
                 table: "tblCustomer",
                 type: "nvarchar(100)",
                 maxLength: 100,
@@ -79,12 +82,16 @@ namespace CnPatentManager.Migrations
                 maxLength: 20,
                 nullable: true);
 
-            migrationBuilder.AddColumn<string>(
+            migrationBuilder.AlterColumn<string>(
                 name: "简称",
                 table: "tblCustomer",
                 type: "nvarchar(100)",
                 maxLength: 100,
-                nullable: true);
+                nullable: true,
+                oldClrType: typeof(string),
+                oldType: "nvarchar(50)",
+                oldMaxLength: 50,
+                oldNullable: true);
 
             migrationBuilder.AddColumn<string>(
                 name: "组织机构代码",
@@ -145,23 +152,30 @@ namespace CnPatentManager.Migrations
                 table: "tblCustomer");
 
             migrationBuilder.DropColumn(
-                name: "法人代表",
+                name: "邮箱",
                 table: "tblCustomer");
 
             migrationBuilder.DropColumn(
                 name: "税号",
                 table: "tblCustomer");
 
-            migrationBuilder.DropColumn(
+            migrationBuilder.AlterColumn<string>(
                 name: "简称",
-                table: "tblCustomer");
+                table: "tblCustomer",
+                type: "nvarchar(50)",
+                maxLength: 50,
+                nullable: true,
+                oldClrType: typeof(string),
+                oldType: "nvarchar(100)",
+                oldMaxLength: 100,
+                oldNullable: true);
 
             migrationBuilder.DropColumn(
                 name: "组织机构代码",
                 table: "tblCustomer");
 
             migrationBuilder.RenameColumn(
-                name: "邮箱",
+                name: "法人代表",
                 table: "tblCustomer",
                 newName: "法定代表人");
 
@@ -175,10 +189,9 @@ namespace CnPatentManager.Migrations
                 table: "tblCustomer",
                 newName: "地址");
 
-            migrationBuilder.RenameColumn(
+            migrationBuilder.DropColumn(
                 name: "固定电话",
-                table: "tblCustomer",
-                newName: "银行账号");
+                table: "tblCustomer");
 
             migrationBuilder.AddColumn<string>(
                 name: "Name",
@@ -194,12 +207,10 @@ namespace CnPatentManager.Migrations
                 maxLength: 200,
                 nullable: true);
 
-            migrationBuilder.AddColumn<string>(
-                name: "缩写",
+            migrationBuilder.RenameColumn(
+                name: "简称",
                 table: "tblCustomer",
-                type: "nvarchar(50)",
-                maxLength: 50,
-                nullable: true);
+                newName: "缩写");
 
             migrationBuilder.AddCheckConstraint(
                 name: "CK_客户信用代码",
@@ -954,6 +965,10 @@ namespace CnPatentManager.Migrations
                     b.Property<string>("邮箱")
                         .HasMaxLength(100)
                         .HasColumnType("nvarchar(100)");
+
+                    b.Property<string>("银行账号")
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
 
                     b.HasKey("Id");
 

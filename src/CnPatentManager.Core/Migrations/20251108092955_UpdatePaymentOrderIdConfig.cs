@@ -44,7 +44,8 @@ namespace CnPatentManager.Migrations
                 name: "Id",
                 table: "tblPaymentOrder",
                 type: "int",
-                nullable: false
+                nullable: false,
+                defaultValue: 0
             );
         }
 
@@ -800,6 +801,10 @@ namespace CnPatentManager.Migrations
                     b.Property<string>("邮箱")
                         .HasMaxLength(100)
                         .HasColumnType("nvarchar(100)");
+
+                    b.Property<string>("银行账号")
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
 
                     b.HasKey("Id");
 
