@@ -2,6 +2,7 @@ using System;
 using CnPatentManager.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
 
 #nullable disable
 
@@ -139,6 +140,11 @@ namespace CnPatentManager.Migrations
             migrationBuilder.DropColumn(
                 name: "是否放弃",
                 table: "tblCnPatentBibliography");
+
+            // 重建上一迁移（AddAnnuityPaymentStatus）所建的两个视图
+            foreach (var sql in new AddAnnuityPaymentStatus().UpOperations.OfType<SqlOperation>().Select(o => o.Sql)
+                         .Where(s => s.Contains("CREATE VIEW vwAllAnnuityDue") || s.Contains("CREATE VIEW vwUnpaidAnnuity")))
+                migrationBuilder.Sql(sql);
         }
     }
 }

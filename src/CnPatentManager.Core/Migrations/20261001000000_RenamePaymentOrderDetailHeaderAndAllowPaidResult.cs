@@ -36,6 +36,9 @@ namespace CnPatentManager.Migrations
                 name: "CK_订单支付结果",
                 table: "tblPaymentOrder");
 
+            // 旧的取值集合没有「已支付」，回滚前把它记回「成功」
+            migrationBuilder.Sql("UPDATE tblPaymentOrder SET 支付结果 = N'成功' WHERE 支付结果 = N'已支付'");
+
             migrationBuilder.AddCheckConstraint(
                 name: "CK_订单支付结果",
                 table: "tblPaymentOrder",
