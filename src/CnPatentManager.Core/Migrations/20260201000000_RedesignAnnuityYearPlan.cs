@@ -228,7 +228,7 @@ namespace CnPatentManager.Migrations
                                 THEN DATEADD(YEAR, YEAR(GETDATE()) - 1 - YEAR(p.申请日), p.申请日)
                                 ELSE DATEADD(YEAR, YEAR(GETDATE()) - YEAR(p.申请日), p.申请日)
                             END
-                        ),
+                        ) + 1,
                         p.申请日
                     ) AS 到期日
                 FROM tblCnPatentBibliography p
