@@ -90,7 +90,7 @@ public class ApplicantService : IApplicantService
             var applicant = await _context.申请人.FindAsync(applicantId);
             if (applicant == null)
             {
-                return ApplicantOperationResult.Fail("找不到指定的申请人记录", canCancel: false);
+                return ApplicantOperationResult.Fail("找不到指定的申请人记录", isPayerConflict: false);
             }
 
             // 如果是设置为缴费人，先检查是否已存在其他缴费人
@@ -107,7 +107,7 @@ public class ApplicantService : IApplicantService
                 {
                     return ApplicantOperationResult.Fail(
                         $"每个专利只能有一个缴费人\n\n当前缴费人为：{existingPayer.申请人}（序号 {existingPayer.申请人序号}）\n\n如需更换缴费人，请先取消原缴费人的标记",
-                        canCancel: true);
+                        isPayerConflict: true);
                 }
             }
 
@@ -120,11 +120,11 @@ public class ApplicantService : IApplicantService
             // 捕获数据库唯一索引冲突
             return ApplicantOperationResult.Fail(
                 "每个专利只能有一个缴费人\n\n请先取消原缴费人的标记后再设置新的缴费人",
-                canCancel: true);
+                isPayerConflict: true);
         }
         catch (Exception ex)
         {
-            return ApplicantOperationResult.Fail($"操作失败：{ex.Message}", canCancel: false);
+            return ApplicantOperationResult.Fail($"操作失败：{ex.Message}", isPayerConflict: false);
         }
     }
 
@@ -197,11 +197,11 @@ public class ApplicantService : IApplicantService
             // 如果这一次序已经没有申请人了，重编变更次序
             if (remainingApplicants.Count == 0)
             {
-                var subsequentOrders = await _context.申请人
+                var subsequentApplicants = await _context.申请人
                     .Where(a => a.申请号 == applicationNumber && a.变更次序 > order)
                     .ToListAsync();
 
-                foreach (var subsequentApplicant in subsequentOrders)
+                foreach (var subsequentApplicant in subsequentApplicants)
                 {
                     subsequentApplicant.变更次序 -= 1;
                 }

@@ -94,10 +94,10 @@ public static class StatusRuleEngine
         if (name.Contains("手续合格通知书"))
         {
             // 避重放弃
-            bool isAvoidWeight = info != null && info.是否为避重放弃 == true;
+            bool isDoublePatentingAbandon = info != null && info.是否为避重放弃 == true;
             // 主动放弃
             bool isVoluntaryAbandon = info != null && info.是否为主动放弃 == true;
-            if (isAvoidWeight || isVoluntaryAbandon)
+            if (isDoublePatentingAbandon || isVoluntaryAbandon)
             {
                 ctx.失效日 = info?.发文日;
             }
