@@ -5,9 +5,6 @@ using CnPatentManager.Data;
 namespace CnPatentManager.Services;
 
 /// <summary>
-/// 年费服务实现
-/// </summary>
-/// <summary>
 /// 年费服务接口
 /// </summary>
 public interface IAnnuityService
@@ -18,6 +15,9 @@ public interface IAnnuityService
     Task<bool> AddAnnuityYearPlansAsync(IEnumerable<AnnuityYearPlan> plans);
 }
 
+/// <summary>
+/// 年费服务实现
+/// </summary>
 public class AnnuityService : IAnnuityService
 {
     private readonly PatentDbContext _context;

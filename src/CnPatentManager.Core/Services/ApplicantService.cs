@@ -5,9 +5,6 @@ using CnPatentManager.Data;
 namespace CnPatentManager.Services;
 
 /// <summary>
-/// 申请人服务实现
-/// </summary>
-/// <summary>
 /// 申请人服务接口
 /// </summary>
 public interface IApplicantService
@@ -18,6 +15,9 @@ public interface IApplicantService
     Task<bool> DeleteApplicantMaintainOrderAsync(int applicantId);
 }
 
+/// <summary>
+/// 申请人服务实现
+/// </summary>
 public class ApplicantService : IApplicantService
 {
     private readonly PatentDbContext _context;

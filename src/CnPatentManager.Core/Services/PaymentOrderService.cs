@@ -5,9 +5,6 @@ using CnPatentManager.Data;
 namespace CnPatentManager.Services;
 
 /// <summary>
-/// 缴费订单服务实现
-/// </summary>
-/// <summary>
 /// 缴费订单服务接口
 /// </summary>
 public interface IPaymentOrderService
@@ -15,6 +12,9 @@ public interface IPaymentOrderService
     Task<List<PaymentOrder>> GetAllPaymentOrdersAsync();
 }
 
+/// <summary>
+/// 缴费订单服务实现
+/// </summary>
 public class PaymentOrderService : IPaymentOrderService
 {
     private readonly PatentDbContext _context;

@@ -5,9 +5,6 @@ using CnPatentManager.Data;
 namespace CnPatentManager.Services;
 
 /// <summary>
-/// 收据服务实现
-/// </summary>
-/// <summary>
 /// 收据服务接口
 /// </summary>
 public interface IReceiptService
@@ -15,6 +12,9 @@ public interface IReceiptService
     Task<List<AnnuityReceipt>> GetAllReceiptsAsync();
 }
 
+/// <summary>
+/// 收据服务实现
+/// </summary>
 public class ReceiptService : IReceiptService
 {
     private readonly PatentDbContext _context;
