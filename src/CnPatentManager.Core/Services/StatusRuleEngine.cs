@@ -181,7 +181,7 @@ public static class StatusRuleEngine
             {
                 return MakeResult(ctx, "放弃专利权（主动放弃）", "手续合格（主动放弃）→ 放弃专利权（主动放弃）");
             }
-            return MakeResult(ctx, null, $"手续合格通知书：未识别放弃原因，状态不变");
+            return MakeResult(ctx, null, "手续合格通知书：未识别放弃原因，状态不变");
         }
 
         // 规则 1-7：默认调用映射表
