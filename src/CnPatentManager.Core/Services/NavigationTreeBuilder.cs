@@ -207,7 +207,7 @@ public static class NavigationTreeBuilder
                 },
             };
 
-            foreach (var cat in new[] { "已失效", "当前有效", "被驳回", "审查中" })
+            foreach (var cat in new[] { PatentStatusCategory.已失效, PatentStatusCategory.当前有效, PatentStatusCategory.被驳回, PatentStatusCategory.审查中 })
             {
                 int catCount = rows.Count(p =>
                     !PatentStatusCategory.IsUnpublished(p.公开日, p.公告日)
@@ -232,7 +232,7 @@ public static class NavigationTreeBuilder
                 {
                     Title = "未公开",
                     Tag = "Patents",
-                    Filter = new PatentFilter { 客户名 = customer.名称, 分类 = "未公开", 标题后缀 = $" · {display} · 未公开" },
+                    Filter = new PatentFilter { 客户名 = customer.名称, 分类 = PatentStatusCategory.未公开, 标题后缀 = $" · {display} · 未公开" },
                     数量 = noPubCount,
                 });
             }
