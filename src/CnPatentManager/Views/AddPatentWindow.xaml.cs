@@ -229,12 +229,12 @@ public partial class AddPatentWindow : Window
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 _appNoNormalizeQueued = false;
-                var rawT = ApplicationNumberTextBox.Text ?? string.Empty;
-                string cleanT = CleanApplicationNumber(rawT);
-                if (cleanT == rawT) return;
-                int cIdx = ApplicationNumberTextBox.SelectionStart;
-                ApplicationNumberTextBox.Text = cleanT;
-                ApplicationNumberTextBox.SelectionStart = Math.Min(cleanT.Length, Math.Max(0, cIdx));
+                var raw = ApplicationNumberTextBox.Text ?? string.Empty;
+                string cleaned = CleanApplicationNumber(raw);
+                if (cleaned == raw) return;
+                int caret = ApplicationNumberTextBox.SelectionStart;
+                ApplicationNumberTextBox.Text = cleaned;
+                ApplicationNumberTextBox.SelectionStart = Math.Min(cleaned.Length, Math.Max(0, caret));
                 UpdateApplicationNumberHint();
             }), System.Windows.Threading.DispatcherPriority.Background);
         }
@@ -341,9 +341,9 @@ public partial class AddPatentWindow : Window
         var clean = CleanApplicationNumber(raw);
 
         // 提示颜色取自资源：普通 / 错误 / 校验通过
-        var plain = (System.Windows.Media.Brush)FindResource("TextTertiaryBrush");
-        var colored = (System.Windows.Media.Brush)FindResource("DangerBrush");
-        var greenBrush = (System.Windows.Media.Brush)FindResource("SuccessBrush");
+        var plainBrush = (System.Windows.Media.Brush)FindResource("TextTertiaryBrush");
+        var dangerBrush = (System.Windows.Media.Brush)FindResource("DangerBrush");
+        var successBrush = (System.Windows.Media.Brush)FindResource("SuccessBrush");
 
         void Set(string message, System.Windows.Media.Brush brush)
         {
@@ -351,14 +351,14 @@ public partial class AddPatentWindow : Window
             ApplicationNumberHint.Foreground = brush;
         }
 
-        if (clean.Length == 0) { Set(string.Empty, plain); return; }
-        if (clean.Length < 13) { Set($"还差 {13 - clean.Length} 位（共 13 位，当前 {clean.Length} 位）", plain); return; }
-        if (!clean.StartsWith("20")) { Set($"前 4 位须为申请年份，以 20 开头（当前 '{clean.Substring(0, 4)}'）", colored); return; }
-        if ("123689".IndexOf(clean[4]) < 0) { Set($"第 5 位须为 1/2/3/6/8/9（专利类型位，当前 '{clean[4]}'）", colored); return; }
-        var needCheck = PatentNumberValidator.CalculateCheckDigit(clean.Substring(0, 12));
-        char needC = needCheck.Length == 13 ? needCheck[12] : '?';
-        if (clean[12] != needC) { Set($"校验位错误：应为 {needC}（当前 '{clean[12]}'）", colored); return; }
-        Set("校验通过 · 专利类型：" + PatentNumberValidator.GetPatentType(clean), greenBrush);
+        if (clean.Length == 0) { Set(string.Empty, plainBrush); return; }
+        if (clean.Length < 13) { Set($"还差 {13 - clean.Length} 位（共 13 位，当前 {clean.Length} 位）", plainBrush); return; }
+        if (!clean.StartsWith("20")) { Set($"前 4 位须为申请年份，以 20 开头（当前 '{clean.Substring(0, 4)}'）", dangerBrush); return; }
+        if ("123689".IndexOf(clean[4]) < 0) { Set($"第 5 位须为 1/2/3/6/8/9（专利类型位，当前 '{clean[4]}'）", dangerBrush); return; }
+        var expectedNumber = PatentNumberValidator.CalculateCheckDigit(clean.Substring(0, 12));
+        char expectedCheck = expectedNumber.Length == 13 ? expectedNumber[12] : '?';
+        if (clean[12] != expectedCheck) { Set($"校验位错误：应为 {expectedCheck}（当前 '{clean[12]}'）", dangerBrush); return; }
+        Set("校验通过 · 专利类型：" + PatentNumberValidator.GetPatentType(clean), successBrush);
     }
 
     private void UpdateYearComboBoxesByPatentType(string patentType)
@@ -933,7 +933,7 @@ public partial class AddPatentWindow : Window
             int maxYears = GetMaxProtectionYears(patentType, applicationDate);
             int genEndYear = GetSelectedYear(PlanEndYearComboBox) ?? maxYears;
             decimal feeReductionRatio = GetFeeReductionRatio();
-            string? annualityRemark = GetNullIfEmpty(AnnuityRemarkTextBox.Text);
+            string? annuityRemark = GetNullIfEmpty(AnnuityRemarkTextBox.Text);
 
             for (int year = genPlanStartYear.Value; year <= genEndYear; year++)
             {
@@ -943,7 +943,7 @@ public partial class AddPatentWindow : Window
                     年度 = year,
                     是否应缴 = true,
                     费减 = feeReductionRatio,
-                    备注 = annualityRemark
+                    备注 = annuityRemark
                 });
             }
         }

@@ -44,23 +44,23 @@ public partial class AgentEditWindow : Window
             using var scope = ((App)Application.Current).Services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<PatentDbContext>();
 
-            var a = await db.代理师主数据.FindAsync(_agentId.Value);
-            if (a == null)
+            var agent = await db.代理师主数据.FindAsync(_agentId.Value);
+            if (agent == null)
             {
                 ErrorText.Text = "未找到该人员，可能已被删除。";
                 return;
             }
 
-            NameTextBox.Text = a.姓名;
-            EmailTextBox.Text = a.邮箱 ?? string.Empty;
-            CertTextBox.Text = a.资格证号 ?? string.Empty;
-            LicenseTextBox.Text = a.执业证号 ?? string.Empty;
-            MobileTextBox.Text = a.手机 ?? string.Empty;
-            PhoneTextBox.Text = a.固定电话 ?? string.Empty;
-            ActiveCheckBox.IsChecked = a.是否在职;
-            WriterCheckBox.IsChecked = a.是否为撰写代理师;
-            SignerCheckBox.IsChecked = a.是否为签名代理师;
-            RemarkTextBox.Text = a.备注 ?? string.Empty;
+            NameTextBox.Text = agent.姓名;
+            EmailTextBox.Text = agent.邮箱 ?? string.Empty;
+            CertTextBox.Text = agent.资格证号 ?? string.Empty;
+            LicenseTextBox.Text = agent.执业证号 ?? string.Empty;
+            MobileTextBox.Text = agent.手机 ?? string.Empty;
+            PhoneTextBox.Text = agent.固定电话 ?? string.Empty;
+            ActiveCheckBox.IsChecked = agent.是否在职;
+            WriterCheckBox.IsChecked = agent.是否为撰写代理师;
+            SignerCheckBox.IsChecked = agent.是否为签名代理师;
+            RemarkTextBox.Text = agent.备注 ?? string.Empty;
         }
         catch (Exception ex)
         {

@@ -22,12 +22,12 @@ public partial class ComparePatentWindow : Window
         int 末次发明人 = existing.发明人列表.Select(i => (int)i.变更次序).DefaultIfEmpty().Max();
         var rows = new (string 字段, string? 现有, string? PDF)[]
         {
-            ("申请日", D(existing.申请日 == default ? null : existing.申请日), D(申请日)),
+            ("申请日", FormatDate(existing.申请日 == default ? null : existing.申请日), FormatDate(申请日)),
             ("专利名称", existing.专利名称, 专利名称),
             ("公开号", existing.公开号, 公开号),
-            ("公开日", D(existing.公开日), D(公开日)),
+            ("公开日", FormatDate(existing.公开日), FormatDate(公开日)),
             ("公告号", existing.公告号, 公告号),
-            ("公告日", D(existing.公告日), D(公告日)),
+            ("公告日", FormatDate(existing.公告日), FormatDate(公告日)),
             ("案件状态", existing.案件状态, 新状态 ?? existing.案件状态),
             ("申请人", string.Join("、", existing.申请人列表.Where(a => a.变更次序 == 末次申请人).OrderBy(a => a.申请人序号).Select(a => a.申请人)), string.Join("、", 申请人)),
             ("发明人", string.Join("、", existing.发明人列表.Where(i => i.变更次序 == 末次发明人).OrderBy(i => i.发明人序号).Select(i => i.发明人)), string.Join("、", 发明人)),
@@ -41,7 +41,7 @@ public partial class ComparePatentWindow : Window
         }).ToList();
     }
 
-    private static string? D(DateTime? date) => date?.ToString("yyyy-MM-dd");
+    private static string? FormatDate(DateTime? date) => date?.ToString("yyyy-MM-dd");
 
     private void Overwrite_Click(object sender, RoutedEventArgs e) => Choose(PatentUpdateStrategy.用PDF覆盖);
 

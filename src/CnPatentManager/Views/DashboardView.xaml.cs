@@ -416,7 +416,7 @@ namespace CnPatentManager.Views
             }
 
             var max = Math.Max(1, new[] { full, minus85, minus70 }.Max());
-            var groups = new (string Label, int Value, string Res, string Fallback)[]
+            var groups = new (string Label, int Value, string Resource, string Fallback)[]
             {
                 ("无费减（全额）", full, "TextTertiaryBrush", "#87878F"),
                 ("减缴 85%", minus85, "Chart1Brush", "#4D6BFE"),
@@ -427,7 +427,7 @@ namespace CnPatentManager.Views
                 FeeReductionPanel.Children.Add(BuildBarRow(
                     g.Label,
                     $"{g.Value} 年度　{(g.Value * 100.0 / totalYears):F0}%",
-                    Res(g.Res, g.Fallback),
+                    Res(g.Resource, g.Fallback),
                     g.Value / (double)max,
                     rowMargin: 12));
             }

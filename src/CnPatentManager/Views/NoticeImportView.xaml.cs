@@ -102,8 +102,8 @@ namespace CnPatentManager.Views
                 });
 
                 StatusText.Text = $"导入完成：成功 {result.成功数} 份，联动更新专利 {result.状态更新数} 个";
-                foreach (var marn in result.警告)
-                    StatusText.Text += "\n⚠ " + marn;
+                foreach (var warning in result.警告)
+                    StatusText.Text += "\n⚠ " + warning;
 
                 await LoadNoticesAsync();
             }
@@ -156,8 +156,8 @@ namespace CnPatentManager.Views
                 });
 
                 StatusText.Text = $"导入完成：成功 {result.成功数} 份，联动更新专利 {result.状态更新数} 个";
-                foreach (var marn in result.警告)
-                    StatusText.Text += "\n⚠ " + marn;
+                foreach (var warning in result.警告)
+                    StatusText.Text += "\n⚠ " + warning;
 
                 await LoadNoticesAsync();
             }

@@ -114,14 +114,14 @@ namespace CnPatentManager.Views
         private void ConfirmImport_Click(object sender, RoutedEventArgs e)
         {
             // 验证数据
-            var validationResult = ValidateData();
+            var validationErrors = ValidateData();
             
-            if (validationResult.Count > 0)
+            if (validationErrors.Count > 0)
             {
-                var message = "数据验证失败，请修正以下问题：\n\n" + string.Join("\n", validationResult.Take(10));
-                if (validationResult.Count > 10)
+                var message = "数据验证失败，请修正以下问题：\n\n" + string.Join("\n", validationErrors.Take(10));
+                if (validationErrors.Count > 10)
                 {
-                    message += $"\n\n... 还有 {validationResult.Count - 10} 个问题";
+                    message += $"\n\n... 还有 {validationErrors.Count - 10} 个问题";
                 }
                 
                 MessageBox.Show(message, "验证失败", MessageBoxButton.OK, MessageBoxImage.Warning);
