@@ -826,14 +826,14 @@ public partial class AddPatentWindow : Window
     /// </summary>
     private int? GetSelectedYear(System.Windows.Controls.ComboBox comboBox)
     {
-        if (comboBox.SelectedItem == null) return (int?)null;
+        if (comboBox.SelectedItem == null) return null;
 
         if (comboBox.SelectedItem is int year) return year;
 
         if (comboBox.SelectedItem is string strYear && int.TryParse(strYear, out int result))
             return result;
 
-        return (int?)null;
+        return null;
     }
 
     /// <summary>
@@ -873,7 +873,7 @@ public partial class AddPatentWindow : Window
             专利类型 = patentType,
             专利名称 = GetNullIfEmpty(PatentNameTextBox.Text),
             案件状态 = PatentStatusComboBox.SelectedItem?.ToString() ?? "专利权维持",
-            首年年度 = int.TryParse(FirstYearTextBox.Text.Trim(), out var fy) ? fy : (int?)null,
+            首年年度 = int.TryParse(FirstYearTextBox.Text.Trim(), out var fy) ? fy : null,
             CpqueryId = CpqueryHelper.NormalizeId(CpqueryIdTextBox.Text),
             备注 = GetNullIfEmpty(PatentRemarkTextBox.Text),
             创建时间 = DateTime.Now,
@@ -988,7 +988,7 @@ public partial class AddPatentWindow : Window
     /// </summary>
     private static string? GetNullIfEmpty(string value)
     {
-        return string.IsNullOrWhiteSpace(value) ? (string?)null : value.Trim();
+        return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
 
     #endregion

@@ -348,8 +348,7 @@ namespace CnPatentManager.Views
         private void LoadLifecycleDistribution(List<CnPatentBibliography> patents)
         {
             LifecyclePanel.Children.Clear();
-            var source = patents;
-            var total = source.Count;
+            var total = patents.Count;
 
             var categoryDefs = new (string Key, string Resource, string Fallback)[]
             {
@@ -363,11 +362,11 @@ namespace CnPatentManager.Views
             var counts = new Dictionary<string, int>();
             foreach (var def in categoryDefs) counts[def.Key] = 0;
 
-            foreach (var p in source)
+            foreach (var p in patents)
             {
-                var cat = (CnPatentManager.Models.PatentStatusCategory.IsUnpublished(p.公开日, p.公告日))
+                var cat = PatentStatusCategory.IsUnpublished(p.公开日, p.公告日)
                     ? "未公开"
-                    : CnPatentManager.Models.PatentStatusCategory.Map(p.案件状态);
+                    : PatentStatusCategory.Map(p.案件状态);
                 if (counts.ContainsKey(cat)) counts[cat]++;
                 else counts["审查中"]++;
             }
@@ -524,7 +523,7 @@ namespace CnPatentManager.Views
         {
             if (sender is not Button btn || btn.Tag is not string key) return;
             // 通过所在窗口的 ViewModel 进行导航
-            var vm = Window.GetWindow(this)?.DataContext as CnPatentManager.ViewModels.MainViewModel;
+            var vm = Window.GetWindow(this)?.DataContext as MainViewModel;
             vm?.NavigateTo(key);
         }
 
@@ -691,14 +690,13 @@ namespace CnPatentManager.Views
         
         private void AddReceipt_Click(object sender, RoutedEventArgs e)
         {
-            ((Window.GetWindow(this) as MainWindow)?.ViewModel
-                as CnPatentManager.ViewModels.MainViewModel)?.NavigateTo("Receipts");
+            (Window.GetWindow(this) as MainWindow)?.ViewModel.NavigateTo("Receipts");
         }
         
         private void ViewUnpaidAnnuity_Click(object sender, RoutedEventArgs e)
         {
             if (Window.GetWindow(this) is MainWindow mainWindow &&
-                mainWindow.ViewModel is CnPatentManager.ViewModels.MainViewModel vm)
+                mainWindow.ViewModel is MainViewModel vm)
             {
                 vm.NavigateTo("UnpaidAnnuity");
             }
@@ -707,7 +705,7 @@ namespace CnPatentManager.Views
         private void ManagePrices_Click(object sender, RoutedEventArgs e)
         {
             if (Window.GetWindow(this) is MainWindow mainWindow &&
-                mainWindow.ViewModel is CnPatentManager.ViewModels.MainViewModel vm)
+                mainWindow.ViewModel is MainViewModel vm)
             {
                 vm.NavigateTo("Prices");
             }

@@ -54,7 +54,7 @@ public partial class InventorListView : UserControl
             MessageBox.Show("请先在列表中选择要删除的发明人。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        if (MessageBox.Show($"确定删除发明人 {row.发明人}（申请号 {row.申请号}，变更次序 {row.变更次序}，序号 {row.发明人序号}）吗？\n\n" + $"删除后自动维护约束：\n· 该变更次序剩余发明人的序号从 1 重新连续编号；\n· 若该变更次序被删空，其后变更次序将整体前移，保持从 0 开始连续递增。", "确认删除", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+        if (MessageBox.Show($"确定删除发明人 {row.发明人}（申请号 {row.申请号}，变更次序 {row.变更次序}，序号 {row.发明人序号}）吗？\n\n" + "删除后自动维护约束：\n· 该变更次序剩余发明人的序号从 1 重新连续编号；\n· 若该变更次序被删空，其后变更次序将整体前移，保持从 0 开始连续递增。", "确认删除", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;
         try
         {

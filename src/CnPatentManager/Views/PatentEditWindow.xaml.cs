@@ -168,7 +168,7 @@ namespace CnPatentManager.Views
                 _patent.失效日 = ExpiryDatePicker.SelectedDate;
                 _patent.逾期日期 = OverdueDatePicker.SelectedDate;
                 var firstYearText = FirstYearTextBox.Text.Trim();
-                _patent.首年年度 = int.TryParse(firstYearText, out var firstYear) && firstYear >= 1 ? firstYear : (int?)null;
+                _patent.首年年度 = int.TryParse(firstYearText, out var firstYear) && firstYear >= 1 ? firstYear : null;
 
                 var isAbandoned = IsAbandonedCheckBox.IsChecked == true;
                 if (isAbandoned && !_patent.是否放弃)

@@ -108,7 +108,7 @@ public partial class PaymentOrderListView : UserControl
 
             // 显示结果
             var resultMessage = new StringBuilder();
-            resultMessage.AppendLine($"导入完成！");
+            resultMessage.AppendLine("导入完成！");
             resultMessage.AppendLine();
             resultMessage.AppendLine($"✔ 成功导入：{result.SuccessCount} 个订单");
 
