@@ -51,7 +51,7 @@ public partial class UserInfoView : UserControl
 
     private void SetSegment(Button button, bool active)
     {
-        var key = active ? "PrimaryButton" : "SecondaryButton";
+        var key = active ? "PrimaryButtonStyle" : "SecondaryButtonStyle";
         if (TryFindResource(key) is Style s)
             button.Style = s;
     }
@@ -82,7 +82,7 @@ public partial class UserInfoView : UserControl
             DbConnection conn = db.Database.GetDbConnection();
             _databaseName = conn.Database;
             DbNameText.Text = _databaseName;
-            DbServerText.Text = string.IsNullOrWhiteSpace(conn.DataSource) ? "(localdb)\\mssqllocaldb" : conn.DataSource;
+            DbServerText.Text = string.IsNullOrWhiteSpace(conn.DataSource) ? DatabaseManager.LocalDbServer : conn.DataSource;
             _dbInfoLoaded = true;
         }
         catch (Exception ex)
