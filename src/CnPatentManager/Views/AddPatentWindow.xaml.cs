@@ -441,7 +441,7 @@ public partial class AddPatentWindow : Window
         string? currentSelection = PayerComboBox.SelectedItem as string;
 
         var applicants = applicantsText
-            .Split(new[] { ';', ',', '、', '；', '，' },
+            .Split(ApplicantSeparators,
                 StringSplitOptions.RemoveEmptyEntries)
             .Select(s => s.Trim())
             .Where(s => !string.IsNullOrEmpty(s))

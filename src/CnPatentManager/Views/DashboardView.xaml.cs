@@ -132,7 +132,7 @@ namespace CnPatentManager.Views
                     ? $"合计 {Money(overdue.Sum(TotalDue))}，需尽快处理"
                     : "无逾期，状态正常";
 
-                // 6 项新增分布区块
+                // 分布区块
                 LoadUpcomingDistribution(unpaidAnnuities);
                 LoadAnnuityCalendar(unpaidAnnuities);
                 LoadLifecycleDistribution(_allPatents);
@@ -352,11 +352,11 @@ namespace CnPatentManager.Views
 
             var categoryDefs = new (string Key, string Resource, string Fallback)[]
             {
-                ("当前有效", "SuccessBrush", "#0F7B0F"),
-                ("审查中", "Chart1Brush", "#4D6BFE"),
-                ("未公开", "TextSecondaryBrush", "#5A5A63"),
-                ("已失效", "WarningBrush", "#9D5D00"),
-                ("被驳回", "DangerBrush", "#C42B1C"),
+                (PatentStatusCategory.当前有效, "SuccessBrush", "#0F7B0F"),
+                (PatentStatusCategory.审查中, "Chart1Brush", "#4D6BFE"),
+                (PatentStatusCategory.未公开, "TextSecondaryBrush", "#5A5A63"),
+                (PatentStatusCategory.已失效, "WarningBrush", "#9D5D00"),
+                (PatentStatusCategory.被驳回, "DangerBrush", "#C42B1C"),
             };
 
             var counts = new Dictionary<string, int>();
@@ -365,10 +365,10 @@ namespace CnPatentManager.Views
             foreach (var p in patents)
             {
                 var cat = PatentStatusCategory.IsUnpublished(p.公开日, p.公告日)
-                    ? "未公开"
+                    ? PatentStatusCategory.未公开
                     : PatentStatusCategory.Map(p.案件状态);
                 if (counts.ContainsKey(cat)) counts[cat]++;
-                else counts["审查中"]++;
+                else counts[PatentStatusCategory.审查中]++;
             }
 
             var safeTotal = Math.Max(1, total);
@@ -386,7 +386,7 @@ namespace CnPatentManager.Views
 
             PatentLifecycleHintText.Text = total == 0
                 ? "管理中的专利"
-                : $"当前有效 {counts["当前有效"]} · 审查中 {counts["审查中"]}";
+                : $"当前有效 {counts[PatentStatusCategory.当前有效]} · 审查中 {counts[PatentStatusCategory.审查中]}";
         }
 
         private async Task LoadFeeReductionDistributionAsync()

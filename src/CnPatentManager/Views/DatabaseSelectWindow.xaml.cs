@@ -192,7 +192,7 @@ public partial class DatabaseSelectWindow : Window
         {
             Title = "导出数据库为文件",
             Filter = "中国专利管理大师数据库 (*.cnpatdb)|*.cnpatdb|SQL Server 数据库文件 (*.mdf)|*.mdf",
-            FileName = $"{info.Name}.cnpatdb"
+            FileName = $"{info.Name}{DatabaseManager.DataFileExtension}"
         };
 
         if (dialog.ShowDialog() != true)

@@ -31,7 +31,7 @@ public partial class FeeListView : UserControl
             var db = scope.ServiceProvider.GetRequiredService<PatentDbContext>();
             var list = await NoticeFees.GetAsync(db, _filter);
             FeeDataGrid.ItemsSource = list;
-            // 按处理状态统计
+            // 按缴费状态统计
             StatusText.Text = $"共 {list.Count} 条：" + string.Join("，", list.GroupBy(f => f.缴费状态).Select(g => $"{g.Key} {g.Count()}"));
         }
         catch (Exception ex)

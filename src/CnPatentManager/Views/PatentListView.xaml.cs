@@ -167,7 +167,7 @@ namespace CnPatentManager.Views
             // 分类筛选
             if (!string.IsNullOrEmpty(_filter.分类))
             {
-                if (_filter.分类 == "未公开")
+                if (_filter.分类 == PatentStatusCategory.未公开)
                 {
                     query = query.Where(p => PatentStatusCategory.IsUnpublished(p.公开日, p.公告日));
                 }
